@@ -686,13 +686,13 @@ namespace RunScriptByRegistryKey
             }
             else
             {
-                if(run_script_by_reg_key.Reboot)
-                {
-                    run_script_by_reg_key.RunReboot();
-                }
                 if(run_script_by_reg_key.Commit)
                 {
                     run_script_by_reg_key.RunCommit();
+                }
+                if(run_script_by_reg_key.Reboot)
+                {
+                    run_script_by_reg_key.RunReboot();
                 }
             }
             try

@@ -404,7 +404,7 @@ namespace RunScriptByRegistryKey
                     if (Executable.Substring(Executable.LastIndexOf('.')+1).ToLower() == "exe")
                     {
                         process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                        process.StartInfo.CreateNoWindow = false;
+                        process.StartInfo.CreateNoWindow = true;
                         if (bDebug)
                         {
                             process.StartInfo.CreateNoWindow = false;

@@ -288,6 +288,9 @@ namespace RunScriptByRegistryKey
                     switch(reader.NodeType)
                     {
                         case XmlNodeType.Element: // The node is a element.
+                            // Commit and Reboot come from the element being read only.
+                            bCommit = false;
+                            bReboot = false;
                             while (reader.MoveToNextAttribute()) // Read the attributes.
                             {
                                 if (reader.Name == "Exe")

@@ -57,6 +57,14 @@ namespace RunScriptByRegistryKey.Tests
         }
 
         [Fact]
+        public void CommitAndRebootOfAnEarlierPolicyDoNotCarryOver()
+        {
+            File.WriteAllText(folder + "/RunScriptByRegistryKey.xml", "<policies><policy Key=\"HKLM\\Other\" Commit=\"true\" Reboot=\"true\"/><policy Key=\"HKLM\\"
+                + KeyName + "\\Update\" Exe=\"" + folder + "/update.sh\"/></policies>");
+            Assert.Contains("RunScriptByRegistryKey: nor commit neither reboot", Start(Root + "/stubs/client", Request));
+        }
+
+        [Fact]
         public void DeleteValueRunsAgainAndRemovesValue()
         {
             Start(Root + "/stubs/client", Request);

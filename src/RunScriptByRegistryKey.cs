@@ -569,7 +569,7 @@ namespace RunScriptByRegistryKey
                 mutex = Mutex.OpenExisting(sMutexName);
                 // Int32.MaxValue milliseconds is about 24.8 days, which in practice means waiting
                 // until the current holder releases the mutex.
-                mutex.WaitOne(Int32.MaxValue,false);
+                bNeedReleaseMutex = mutex.WaitOne(Int32.MaxValue,false);
             }
             catch (Exception ex)
             {
@@ -700,7 +700,7 @@ namespace RunScriptByRegistryKey
             }
             try
             {
-                // The mutex is released only on the path that created it.
+                // The mutex is released whenever this process holds it, opened or created.
                 if (bNeedReleaseMutex)
                 {
                     mutex.ReleaseMutex();

@@ -253,12 +253,15 @@ namespace RunScriptByRegistryKey
                     // With throwOnMissingValue set to true, an absent flag raises an exception. It
                     // is caught below, and the method then returns false.
                     reg_key.DeleteValue(sName, true);
-                    reg_key.Close();
                     return true;
                 }
                 catch (System.Exception exc)
                 {
                     Debug.Print("RunScriptByRegistryKey: Delete value '" + RootKey + "\\" + KeyName + "\\" + "$$" + ValueName + "$$" + "' failed - error = '" + exc.Message + "'\n");
+                }
+                finally
+                {
+                    reg_key.Close();
                 }
             }
             return false;
@@ -522,11 +525,14 @@ namespace RunScriptByRegistryKey
                         try
                         {
                             reg_key.DeleteValue(ValueName, true);
-                            reg_key.Close();
                         }
                         catch (System.Exception exc)
                         {
                             Debug.Print("RunScriptByRegistryKey: Delete value '" + RootKey + "\\" + KeyName + "\\" + ValueName + "' failed - error = '" + exc.Message + "'\n");
+                        }
+                        finally
+                        {
+                            reg_key.Close();
                         }
                     }
                 }

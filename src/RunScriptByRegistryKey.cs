@@ -676,9 +676,9 @@ namespace RunScriptByRegistryKey
                     {
                         // The policy file is looked up in the folder named by the FullPath value
                         // under the client key.
-                        String String_h = reg_key.GetValue("FullPath").ToString();
+                        String full_path = reg_key.GetValue("FullPath").ToString();
 
-                        String config_path = String_h + "\\RunScriptByRegistryKey.xml";
+                        String config_path = full_path + "\\RunScriptByRegistryKey.xml";
                         // A missing policy file is only logged, and the program continues to the
                         // mutex release.
                         if (!File.Exists(config_path))	// Check if the file exists

@@ -275,8 +275,7 @@ namespace RunScriptByRegistryKey
             bool bReboot = false;
             String sOriginalValue;
 
-            string path = sConfigXmlFileName;
-            using (XmlReader reader = XmlReader.Create(path))
+            using (XmlReader reader = XmlReader.Create(sConfigXmlFileName))
             {
                 reader.MoveToContent();
 

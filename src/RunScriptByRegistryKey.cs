@@ -268,7 +268,7 @@ namespace RunScriptByRegistryKey
         }
         public void Run(String sConfigXmlFileName, bool bDebug)
         {
-            string sXMLrootKey = "";
+            string sXMLkey = "";
             string sXMLexe = "";
             string sXMLargs = "";
             bool bCommit = false;
@@ -318,7 +318,7 @@ namespace RunScriptByRegistryKey
                                 }
                                 if (reader.Name == "Key")
                                 {
-                                    sXMLrootKey = CommonFormat(reader.Value);
+                                    sXMLkey = CommonFormat(reader.Value);
                                 }
                                 if (reader.Name == "Commit")
                                 {
@@ -347,7 +347,7 @@ namespace RunScriptByRegistryKey
                     // they match. Because the sXML* locals are never reset between elements, an
                     // element without an Exe or Args attribute keeps the values read from an
                     // earlier element.
-                    if (sFullyQualifiedValueName.ToLower() == sXMLrootKey.ToLower())
+                    if (sFullyQualifiedValueName.ToLower() == sXMLkey.ToLower())
                     {
                         Executable = sXMLexe;
                         Args = sXMLargs;
